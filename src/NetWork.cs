@@ -266,7 +266,7 @@ namespace ZenreNia
         }
 
         /// <summary>
-        /// Run returns false when the bind fails or a receive errors or times out after 10 s.
+        /// Run returns false when another device selected in UserSetting.xml sends a datagram.
         /// udp.Close sets done to true, so done must be cleared again; otherwise the next Run skips
         /// its receive loop, returns true and ends this thread. Retries every half second.
         /// </summary>

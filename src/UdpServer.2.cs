@@ -1,24 +1,15 @@
 namespace ZenreNia
-{using EvvaVel;using System;using System.Collections.Generic;using System.IO;using System.Net;using System.Net.Sockets;using System.Runtime.InteropServices;using System.Text;using System.Threading;using System.Xml;
+{using BRLog;using System;using System.Collections.Generic;using System.IO;using System.Net;using System.Net.Sockets;using System.Runtime.InteropServices;using System.Text;using System.Threading;using System.Xml;
     /// <summary>
     /// Listens for UDP datagrams and raises TcpSignalStart. Handlers are added and removed with a
     /// compare-exchange loop, so concurrent subscribers are not lost.
     /// </summary>
-    public class UdpServer:IDisposable
+    public partial class UdpServer:IDisposable
     {private EventHandler<EventArgs> tcpSignalStart;private IPAddress LocalAddr=IPAddress.Any;private int LocalPort=0xd68e;private Socket sock;private static IPEndPoint local;private static EndPoint remote;public event EventHandler<EventArgs> TcpSignalStart{add{EventHandler<EventArgs> current=this.tcpSignalStart;EventHandler<EventArgs> previous;do{previous=current;EventHandler<EventArgs> combined=(EventHandler<EventArgs>)Delegate.Combine(previous,value);current=Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.tcpSignalStart,combined,previous);}while(current!=previous);}remove{EventHandler<EventArgs> current=this.tcpSignalStart;EventHandler<EventArgs> previous;do{previous=current;EventHandler<EventArgs> combined=(EventHandler<EventArgs>)Delegate.Remove(previous,value);current=Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.tcpSignalStart,combined,previous);}while(current!=previous);}}public bool done=false;public string remoteIp=string.Empty;private string printerIP;public UdpServer(string mFaxIP)
         {
-            this.printerIP=mFaxIP;
+            this.printerIP=mFaxIP;this.localIpAddr=IPAddress.Parse(mFaxIP);
         }
         
-        public void Dispose()
-        {this.Dispose(true);GC.SuppressFinalize(this);}
-        ~UdpServer()
-        {this.Dispose(false);}
-        /// <summary>
-        /// Only an explicit Dispose closes the socket; the finalizer path releases nothing.
-        /// </summary>
-        protected virtual void Dispose(bool disposing)
-        {if(disposing&&(this.sock!=null)){this.sock.Close();this.sock=null;}}
         /// <summary>
         /// Only IPv4 addresses count. A DNS lookup runs for every datagram.
         /// </summary>
@@ -53,7 +44,7 @@ namespace ZenreNia
             // port-unreachable replies from failing later ReceiveFrom calls.
             uint ioctlIn=2147483648;uint ioctlVendor=0x18000000;
             uint udpConnReset=ioctlIn|ioctlVendor|12;
-            sock.IOControl((int)udpConnReset,new byte[] {Convert.ToByte(false)},null);
+            try{sock.IOControl((int)udpConnReset,new byte[] {Convert.ToByte(false)},null);}catch(SocketException){}
             // While InSendJob is set, the event fires every 10 ms without reading the socket.
             while(!done)
             {byte[] buffer=new byte[0x100];if(InSendNet.InSendJob){if(this.tcpSignalStart!=null){this.remoteIp=this.printerIP;this.tcpSignalStart(this,new EventArgs());}Thread.Sleep(10);continue;}
@@ -67,10 +58,5 @@ namespace ZenreNia
             }}
             catch(Exception exception2){Log.Write(exception2.Message.ToString()+exception2.StackTrace.ToString());}return true;
         }
-        
-        public void Close()
-        {if(this.sock!=null){
-            // Closing makes a blocked ReceiveFrom throw. The catch then lets the loop see done.
-            sock.Close();this.done=true;this.sock=null;}}
     }
 }

@@ -8,30 +8,21 @@ using BRLog;
 namespace ZenreNia
 {
 	/// <summary>
-	/// Listens on UDP 54925 for one frame from the device and then raises TcpSignalStart.
+	/// Open binds the given address on UDP 54925. The listener that NetWork runs is Run, in
+	/// UdpServer.2.cs.
 	/// </summary>
-	public class UdpServer : IDisposable
+	public partial class UdpServer : IDisposable
 	{
-		public event EventHandler<EventArgs> TcpSignalStart;
-
 		private System.Net.Sockets.Socket socket;
         
 		/// <summary>
-		/// The address passed in is used both for the bind and as the only accepted sender.
+		/// The address passed in, which Open binds.
 		/// </summary>
 		public System.Net.IPAddress localIpAddr;
 
-		public string remoteIp = string.Empty;
-
         public int port = 54925;
 
-		public bool done = false;
         public bool sendframe = true;
-
-        public UdpServer(string ip)
-		{
-			localIpAddr = System.Net.IPAddress.Parse(ip);
-		}
 
 		public void Dispose()
 		{
@@ -55,6 +46,11 @@ namespace ZenreNia
 				{
 					socket.Close();
 					socket = null;
+				}
+				if (sock != null)
+				{
+					sock.Close();
+					sock = null;
 				}
 			}
 		}
@@ -89,83 +85,12 @@ namespace ZenreNia
 				socket.Close();
 				socket = null;
 			}
-			return true;
-		}
-
-
-		/// <summary>
-		/// Returns false when Open fails or a receive throws, including the 10 s timeout. Returns
-		/// true once a frame is handled or done is set, so Close from another thread ends the loop.
-		/// </summary>
-		public bool Run()
-		{
-            if (socket == null)
-            {
-                try
-                {
-                    Open();
-                }
-                catch (Exception)
-                {
-                    return false;
-                }
-            }
-
-            if ((sendframe == true) || (done == true))
-            {
-                IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint tempRemoteEP = (EndPoint)sender;
-
-                byte[] data = new Byte[4096];
-                int size;
-
-                socket.ReceiveTimeout = 10000;
-
-                while (!done)
-                {
-                    try
-                    {
-                        size = socket.ReceiveFrom(data, ref tempRemoteEP);
-                    }
-                    catch (Exception er)
-                    {
-                        BRLog.Log.Write(er.Message.ToString() + er.StackTrace.ToString());
-                        return false;
-                    }
-
-                    if (!((IPEndPoint)tempRemoteEP).Address.Equals(localIpAddr))
-                    {
-                        continue;
-                    }
-
-                    // data[1] holds the length of the rest, so size must equal it plus the two
-                    // header bytes. For example, data[1] = 58 needs a 60-byte datagram. Datagrams
-                    // under 56 bytes are ignored.
-                    if (size > 55 && size == data[1] + 2)//工作参数修改时,可能导致 "3c 0a 80 00 00 01 9e 03 02 19 01 00 00 19 02 02 19 03"指令混入造成问题
-                    {
-
-
-						// A local copy keeps a handler removed after the check from being called
-						// through null.
-						EventHandler<EventArgs> DataFrameRecived = TcpSignalStart;
-						if (DataFrameRecived != null)
-						{
-
-							// Set before raising, because the handler reads remoteIp from the
-							// sender.
-							remoteIp = ((IPEndPoint)tempRemoteEP).Address.ToString();
-
-							DataFrameRecived(this, new EventArgs());
-
-							// With no subscriber the frame is dropped and listening continues.
-							done = true;
-
-						}
-
-					}
-				}
+			// Closing makes a blocked ReceiveFrom in Run throw. The catch then lets the loop see done.
+			if (sock != null)
+			{
+				sock.Close();
+				sock = null;
 			}
-
 			return true;
 		}
 
