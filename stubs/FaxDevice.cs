@@ -156,8 +156,8 @@ namespace Stubs
                 {
                     return;
                 }
-                byte[] reply = Answer(buffer, n, sender);
-                if (reply != null && !Silent)
+                byte[] reply = Silent ? null : Answer(buffer, n, sender);
+                if (reply != null)
                     agent.SendTo(reply, sender);
             }
         }
