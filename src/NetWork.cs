@@ -162,7 +162,7 @@ namespace ZenreNia
                 {
                     // Only a running thread is aborted. Abort exceptions are ignored and the
                     // reference is dropped either way.
-                    if (mMainJob.ThreadState == ThreadState.Running)
+                    if (mMainJob.ThreadState == (ThreadState.Running | ThreadState.Background))
                     {
                         try
                         {
@@ -327,7 +327,7 @@ namespace ZenreNia
 
             if (mMainJob != null)
             {
-                if (mMainJob.ThreadState == ThreadState.Running && mMainJob.ThreadState == ThreadState.Background)
+                if (mMainJob.ThreadState == (ThreadState.Running | ThreadState.Background))
                 {
                     mMainJob.Abort();
                 }
@@ -416,7 +416,7 @@ namespace ZenreNia
 
             m_blReceiving = true;
             // bWait keeps a second signal from opening another connection while one is pending or
-            // open. Only Reset clears it.
+            // open. Reset and a failed connect clear it.
             if ((!mSock.Connected && !bWait))
             {
                 IPAddress ipAddr = IPAddress.Parse(((UdpServer)sender).remoteIp);
@@ -425,7 +425,9 @@ namespace ZenreNia
 
                 bReseting = false;
                 bWait = true;
+                connectionErr = "";
                 BRLog.Log.Write(string.Format("Start Connect\tip={0} Port={1}", ipAddr, mFaxPort));
+                mSock.Close();
                 mSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
                                            ProtocolType.Tcp);
                 mSock.BeginConnect(ipe, new AsyncCallback(ConnectCallback), mSock);
@@ -456,10 +458,10 @@ namespace ZenreNia
             {
                 BRLog.Log.Write(err.Message + "\r\n" + err.StackTrace);
 
-                // connectionErr is static. While it holds "9999", a later successful connect
-                // returns below without receiving.
+                // connectionErr is static; TcpStart clears it for each attempt.
                 connectionErr = "9999";
                 eventArgs.ErrorCode = connectionErr;
+                bWait = false;
 
                 if (ConnectErrHandler != null)
                     ConnectErrHandler(this, eventArgs);
@@ -536,6 +538,8 @@ namespace ZenreNia
             }
             catch
             {
+                // A closed or reset socket: nothing was received, and nothing is re-armed.
+                return;
             }
 
             if (mRecvBuffLength > 0)

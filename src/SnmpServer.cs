@@ -49,6 +49,11 @@ namespace ZenreNia
         private int offset;
 
         /// <summary>
+        /// The SET template as built, before any length is widened.
+        /// </summary>
+        private byte[] tranbuffer2;
+
+        /// <summary>
         /// Four characters starting seven from the end of the path, upper-cased, compared with the
         /// company name found in the registry.
         /// </summary>
@@ -76,7 +81,6 @@ namespace ZenreNia
 							     0x0c, 0x2b, 0x06, 0x01, 0x02, 0x01, 0x2b, 0x07, 0x01, 0x01, 0x04, 0x01, 0x01, 0x05, 0x00};
             lstTransBuffer.Add(tranbuffer1);
 
-            byte[] tranbuffer2;
 
 
             if (offset == 0)
@@ -137,6 +141,7 @@ namespace ZenreNia
                 }
 
                 companylist = companyregkey.GetSubKeyNames().ToList();
+                companyregkey.Close();
 
                 RegistryKey modellistkey = null;
                 List<string> modellist = new List<string>();
@@ -156,6 +161,7 @@ namespace ZenreNia
                     if (modellistkey != null)
                     {
                         modellist = modellistkey.GetSubKeyNames().ToList();
+                        modellistkey.Close();
 
                         foreach (string model in modellist)
                         {
@@ -320,14 +326,10 @@ namespace ZenreNia
                 messageByte = Encoding.GetEncoding(localeInfo).GetBytes(message);
             }
 
-            // The template only grows while it still has its original length, so the flags from
-            // the first message are kept and reused for later messages of other lengths, such as
-            // the sign-off.
-            if (lstTransBuffer[2].Length == (53 + this.offset)) 
-            {
-                pjs = this.pcNameJudge(lstTransBuffer[2].Length + messageByte.Length, this.offset);
-                this.BufferChange(pjs, this.offset);
-            }
+            // Each message is judged by its own length, and the template widened afresh from its
+            // original bytes.
+            pjs = this.pcNameJudge(tranbuffer2.Length + messageByte.Length, this.offset);
+            this.BufferChange(pjs, this.offset);
 
             int bufferLength = lstTransBuffer[2].Length + messageByte.Length;
             
@@ -338,13 +340,13 @@ namespace ZenreNia
 
             // Each write stores a BER length: the count of bytes after that length byte. pjs adds
             // the bytes inserted before it. Example with offset 0 and a 100-byte message: pjs
-            // 1,1,0,0, template 55 bytes, bufferLength 155, buffer[2]=152, buffer[18]=136,
+            // 1,1,0,0,0, template 55 bytes, bufferLength 155, buffer[2]=152, buffer[18]=136,
             // buffer[32]=122, buffer[34]=120, buffer[54]=100.
-            buffer[1 + pjs[0]] = Convert.ToByte((bufferLength - 2 - pjs[0]).ToString());
-            buffer[16 + this.offset + pjs[0] + pjs[1]] = Convert.ToByte((bufferLength - 17 - this.offset - pjs[0] - pjs[1]).ToString());
-            buffer[30 + this.offset + pjs[0] + pjs[1] + pjs[2]] = Convert.ToByte((bufferLength - 31 - this.offset - pjs[0] - pjs[1] - pjs[2]).ToString());
-            buffer[32 + this.offset + pjs[0] + pjs[1] + pjs[2] + pjs[3]] = Convert.ToByte((bufferLength - 33 - this.offset - pjs[0] - pjs[1] - pjs[2] - pjs[3]).ToString());
-            buffer[52 + this.offset + pjs[0] + pjs[1] + pjs[2] + pjs[3]] = Convert.ToByte((bufferLength - 53 - this.offset - pjs[0] - pjs[1] - pjs[2] - pjs[3]).ToString());
+            SetLength(buffer, 1 + pjs[0], bufferLength - 2 - pjs[0]);
+            SetLength(buffer, 16 + this.offset + pjs[0] + pjs[1], bufferLength - 17 - this.offset - pjs[0] - pjs[1]);
+            SetLength(buffer, 30 + this.offset + pjs[0] + pjs[1] + pjs[2], bufferLength - 31 - this.offset - pjs[0] - pjs[1] - pjs[2]);
+            SetLength(buffer, 32 + this.offset + pjs[0] + pjs[1] + pjs[2] + pjs[3], bufferLength - 33 - this.offset - pjs[0] - pjs[1] - pjs[2] - pjs[3]);
+            SetLength(buffer, 52 + this.offset + pjs[0] + pjs[1] + pjs[2] + pjs[3] + pjs[4], bufferLength - 53 - this.offset - pjs[0] - pjs[1] - pjs[2] - pjs[3] - pjs[4]);
 
 
             try
@@ -361,42 +363,56 @@ namespace ZenreNia
 
 
         /// <summary>
-        /// Inserts 129 (0x81) at pos and shifts the rest. In BER, 0x81 means one length byte
-        /// follows, which is how lengths of 128–255 are written.
+        /// Inserts count bytes at pos, the first 128 plus count, and shifts the rest. In BER, 0x81
+        /// means one length byte follows, which is how lengths of 128–255 are written, and 0x82
+        /// two, for 256 and up.
         /// </summary>
-        private byte[] AddByte(byte[] by, int pos)
+        private byte[] AddByte(byte[] by, int pos, int count)
         {
-            byte[] newBy = new Byte[by.Length + 1];
+            byte[] newBy = new Byte[by.Length + count];
 
             Buffer.BlockCopy(by, 0, newBy, 0, pos);
-            newBy[pos] = (byte)129;
-            Buffer.BlockCopy(by, pos, newBy, pos + 1, by.Length - pos);
+            newBy[pos] = (byte)(128 + count);
+            Buffer.BlockCopy(by, pos, newBy, pos + count, by.Length - pos);
             return newBy;
+        }
+
+        /// <summary>
+        /// Writes a length whose last byte is at pos; a two-byte length has its high byte before it.
+        /// </summary>
+        private void SetLength(byte[] buffer, int pos, int length)
+        {
+            buffer[pos] = (byte)length;
+            if (length > 255) buffer[pos - 1] = (byte)(length >> 8);
         }
 
         private void BufferChange(List<int> results, int offset)
         {
-            byte[] buffer = new Byte[lstTransBuffer[2].Length];
-            lstTransBuffer[2].CopyTo(buffer, 0);
+            byte[] buffer = new Byte[tranbuffer2.Length];
+            tranbuffer2.CopyTo(buffer, 0);
 
             // Insert positions count the bytes inserted before them, so the order must stay front
             // to back.
-            if (results[0] == 1)
+            if (results[0] > 0)
             {
-                buffer = AddByte(buffer, 1);
+                buffer = AddByte(buffer, 1, results[0]);
             }
 
-            if (results[1] == 1)
+            if (results[1] > 0)
             {
-                buffer = AddByte(buffer, 16 + offset + results[0]);
+                buffer = AddByte(buffer, 16 + offset + results[0], results[1]);
             }
-            if (results[2] == 1)
+            if (results[2] > 0)
             {
-                buffer = AddByte(buffer, 30 + offset + results[0] + results[1]);
+                buffer = AddByte(buffer, 30 + offset + results[0] + results[1], results[2]);
             }
-            if (results[3] == 1)
+            if (results[3] > 0)
             {
-                buffer = AddByte(buffer, 32 + offset + results[0] + results[1] + results[2]);
+                buffer = AddByte(buffer, 32 + offset + results[0] + results[1] + results[2], results[3]);
+            }
+            if (results[4] > 0)
+            {
+                buffer = AddByte(buffer, 52 + offset + results[0] + results[1] + results[2] + results[3], results[4]);
             }
 
             lstTransBuffer[2] = buffer;
@@ -405,9 +421,10 @@ namespace ZenreNia
         }
 
         /// <summary>
-        /// Each threshold is 128 plus the header bytes ahead of its field, less 2. For example,
-        /// length-2-offset ≥ 143 is the same as length-17-offset ≥ 128. Convert.ToByte throws
-        /// OverflowException when a value exceeds 255.
+        /// The bytes to insert for each of the five lengths, the message's own last: 0, 1 or 2.
+        /// Each first threshold is 128 plus the header bytes ahead of its field, less 2. For
+        /// example, length-2-offset ≥ 143 is the same as length-17-offset ≥ 128. Each second
+        /// threshold is 256 the same way, less the bytes inserted inside that field by then.
         /// </summary>
         private List<int> pcNameJudge(int length, int offset)
         {
@@ -415,24 +432,28 @@ namespace ZenreNia
 
             int body = length - 2;
             int judge = 0;
-            judge = (Convert.ToByte(body.ToString()) < 128) ? 0 : 1; // intenal body length
+            judge = (body < 128) ? 0 : (body < 252) ? 1 : 2; // intenal body length
 
             int offset1 = length - 2 - offset;
             int judge1 = 0;
 
-            judge1 = (Convert.ToByte(offset1.ToString()) < 143) ? 0 : 1;
+            judge1 = (offset1 < 143) ? 0 : (offset1 < 268) ? 1 : 2;
 
             int offset2 = length - 2 - offset;
             int judge2 = 0;
-            judge2 = (Convert.ToByte(offset2.ToString()) < 157) ? 0 : 1;
+            judge2 = (offset2 < 157) ? 0 : (offset2 < 283) ? 1 : 2;
 
             int judge3 = 0;
-            judge3 = (Convert.ToByte((length - 2 - offset).ToString()) < 159) ? 0 : 1;
+            judge3 = ((length - 2 - offset) < 159) ? 0 : ((length - 2 - offset) < 286) ? 1 : 2;
+
+            int judge4 = 0;
+            judge4 = ((length - 2 - offset) < 179) ? 0 : ((length - 2 - offset) < 307) ? 1 : 2;
 
             results.Add(judge);
             results.Add(judge1);
             results.Add(judge2);
             results.Add(judge3);
+            results.Add(judge4);
             return results;
         }
 

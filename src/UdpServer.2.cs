@@ -17,11 +17,11 @@ namespace ZenreNia
         {string hostName=Dns.GetHostName();IPHostEntry hostEntry=Dns.GetHostEntry(hostName);foreach(IPAddress address in hostEntry.AddressList){if(address.AddressFamily.ToString()=="InterNetwork"){if(remoteIP.Contains(address.ToString())){return true;}}}return false;}
         
         /// <summary>
-        /// Substring match, so the endpoint text with its port appended still matches.
+        /// The endpoint text is the address, a colon and the port.
         /// </summary>
         private bool IsPrinterIP(string remoteIP)
         {
-            if(remoteIP.Contains(this.printerIP)){return true;}return false;
+            if(remoteIP.StartsWith(this.printerIP+":")){return true;}return false;
         }
         
         private bool IsMonitoredDevice(string remoteip)
@@ -33,8 +33,8 @@ namespace ZenreNia
         private List<string> GetAllDeviceIp()
         {
             // Returns an empty list if the file or node is absent. Any error returns what was
-            // gathered so far, so a child without IsSelected ends the scan early.
-            XmlDocument doc=new XmlDocument();List<string> list=new List<string>();string path=Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);path=Path.Combine(path,@"PCFaxRx\UserSetting.xml");if(!File.Exists(path)){return list;}string xpath=string.Empty;try{doc.Load(path);xpath="UserSetting/Share/User";XmlNode node=doc.SelectSingleNode(xpath);if(node==null){return list;}if(node.HasChildNodes){XmlNodeList list2=node.ChildNodes;foreach(XmlNode node2 in list2){if((node2.Attributes["IsSelected"].Value=="True")&&(node2.Attributes["Ip"]!=null)){list.Add(node2.Attributes["Ip"].Value);}}}}catch(Exception){}return list;}
+            // gathered so far. Children without IsSelected, comments too, are skipped.
+            XmlDocument doc=new XmlDocument();List<string> list=new List<string>();string path=Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);path=Path.Combine(path,@"PCFaxRx\UserSetting.xml");if(!File.Exists(path)){return list;}string xpath=string.Empty;try{doc.Load(path);xpath="UserSetting/Share/User";XmlNode node=doc.SelectSingleNode(xpath);if(node==null){return list;}if(node.HasChildNodes){XmlNodeList list2=node.ChildNodes;foreach(XmlNode node2 in list2){if((node2.Attributes!=null)&&(node2.Attributes["IsSelected"]!=null)&&(node2.Attributes["IsSelected"].Value=="True")&&(node2.Attributes["Ip"]!=null)){list.Add(node2.Attributes["Ip"].Value);}}}}catch(Exception){}return list;}
         
         public bool Run()
         {

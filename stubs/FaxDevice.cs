@@ -225,7 +225,8 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Reads one TLV from pos; its length, short form or 0x81 and one byte, must fit before end.
+        /// Reads one TLV from pos; its length, short form or 0x81 or 0x82 and one or two bytes, must
+        /// fit before end.
         /// </summary>
         private static bool ReadTlv(byte[] b, ref int pos, int end, out byte tag, out int start, out int length)
         {
@@ -235,11 +236,13 @@ namespace Stubs
                 return false;
             tag = b[pos++];
             length = b[pos++];
-            if (length == 0x81)
+            if (length == 0x81 || length == 0x82)
             {
-                if (pos >= end)
+                int count = length - 0x80;
+                if (end - pos < count)
                     return false;
-                length = b[pos++];
+                for (length = 0; count > 0; count--)
+                    length = length * 256 + b[pos++];
             }
             else if (length > 0x7f)
             {
@@ -263,7 +266,9 @@ namespace Stubs
         {
             List<byte> content = parts.SelectMany(p => p).ToList();
             List<byte> tlv = new List<byte> { tag };
-            if (content.Count >= 0x80)
+            if (content.Count >= 0x100)
+                tlv.AddRange(new byte[] { 0x82, (byte)(content.Count >> 8) });
+            else if (content.Count >= 0x80)
                 tlv.Add(0x81);
             tlv.Add((byte)content.Count);
             tlv.AddRange(content);

@@ -235,19 +235,16 @@ public class JobTests : IDisposable
     public void LengthsFrom128AreWrittenInLongForm()
     {
         // The template has 53 bytes: the outer length reaches 128 from a 77-byte message, the
-        // SetRequest from 92, the varbind list from 106 and the varbind from 108.
-        string shortMessage = new string('s', 76);
-        string outerLong = new string('o', 91);
-        string allLong = new string('l', 108);
-        string signOff = new string('f', 106);
+        // SetRequest from 92, the varbind list from 106, the varbind from 108 and the value from
+        // 128. Two length bytes: the outer from 201, the varbind from 235, the value from 256.
+        // One SnmpServer sends them all, each judged by its own length.
+        string[] messages = new[] { 91, 108, 106, 128, 201, 235, 256 }.Select(n => new string('m', n)).ToArray();
 
-        Snmp("").Send(FaxOid, shortMessage);
-        Snmp("").Send(FaxOid, outerLong);
         SnmpServer snmp = Snmp("");
-        snmp.Send(FaxOid, allLong);
-        snmp.Send(FaxOid, signOff);
+        foreach (string message in messages)
+            Assert.True(snmp.Send(FaxOid, message));
 
-        Assert.Equal(new[] { shortMessage, outerLong, allLong, signOff }, device.Messages);
+        Assert.Equal(messages, device.Messages);
     }
 
     [Fact]
@@ -295,18 +292,19 @@ public class JobTests : IDisposable
         closed.Start();
         int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
-        NetWork refused = Open("pc", closedPort);
+        Open("pc", closedPort);
         Assert.True(NotifyUntil(() => Got("9999")));
-        refused.Close();
-        refused.Dispose();
-        NetWork.connectionErr = "";
 
-        Open();
-        Assert.True(Connect());
+        // After the failure a notice connects again, and that connection receives.
+        closed = new TcpListener(IPAddress.Parse(Device), closedPort);
+        closed.Start();
+        Assert.True(NotifyUntil(() => closed.Pending()));
+        Socket connection = closed.AcceptSocket();
         Assert.True(WaitFor(() => Got("2031"), 7));
         Assert.False(Got("5000"));
-        device.CloseConnection();
+        connection.Close();
         Assert.True(WaitFor(() => Got("5000"), 5));
+        closed.Stop();
     }
 
     [Fact]
@@ -317,10 +315,12 @@ public class JobTests : IDisposable
         device.SendNotice();
         Thread.Sleep(500);
         Assert.Equal(1, device.Connections);
+        int count = received.Count;
 
         net.Reset();
 
         Assert.True(Connect());
+        Assert.Equal(count, received.Count);
     }
 
     [Fact]
