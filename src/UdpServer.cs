@@ -9,7 +9,7 @@ namespace ZenreNia
 {
 	/// <summary>
 	/// Open binds the given address on UDP 54925. The listener that NetWork runs is Run, in
-	/// UdpServer.2.cs.
+	/// UdpServer.Listener.cs.
 	/// </summary>
 	public partial class UdpServer : IDisposable
 	{
