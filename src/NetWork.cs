@@ -97,22 +97,22 @@ namespace ZenreNia
                                        ProtocolType.Tcp);
 
             string strHostName = Environment.MachineName;
-            string strDeviceIP="";
+            string strHostIP="";
             // The last IPv4 address in the list wins. With none, HOST= is sent empty.
             IPAddress[] addressList = Dns.GetHostAddresses(strHostName);
             foreach (IPAddress address in addressList)
             {
                 if (address.AddressFamily.ToString().ToString() == "InterNetwork")
                 {
-                    strDeviceIP = address.ToString();
+                    strHostIP = address.ToString();
                 }
             }
 
             // These fields are static, so each construction overwrites them for every instance.
             pcname = pcName;
-            message = string.Format(CultureInfo.CurrentCulture, msgstr, pcName, strDeviceIP, 360);//if too small duration, then it will report remaining duration atfer the load of fax
+            message = string.Format(CultureInfo.CurrentCulture, msgstr, pcName, strHostIP, 360);//if too small duration, then it will report remaining duration atfer the load of fax
             // Same text with duration 0. Close sends it once to sign off.
-            closeMsg = string.Format(CultureInfo.CurrentCulture, msgstr, pcName, strDeviceIP, 0);
+            closeMsg = string.Format(CultureInfo.CurrentCulture, msgstr, pcName, strHostIP, 0);
         }
         #endregion Member
 
@@ -187,7 +187,7 @@ namespace ZenreNia
 
         public event EventHandler<ConnectErrorEventArgs> ConnectErrHandler;
 
-        private bool excuteConnected = false;
+        private bool executeConnected = false;
         private ConnectErrorEventArgs eventArgs = new ConnectErrorEventArgs();
 
         public void Set(string ip, int port)
@@ -338,11 +338,11 @@ namespace ZenreNia
         }
 
         private bool bWait = false;
-        private bool bReseting = false;
+        private bool bResetting = false;
 
 
         /// <summary>
-        /// Clearing m_blReceiving lets SnmpTimer resume sign-ons. bReseting stops ReceiveCallback
+        /// Clearing m_blReceiving lets SnmpTimer resume sign-ons. bResetting stops ReceiveCallback
         /// from re-arming, and clearing bWait lets the next UDP signal connect again. Nothing
         /// changes unless the socket is connected.
         /// </summary>
@@ -355,7 +355,7 @@ namespace ZenreNia
                 Thread.Sleep(10);
                 mSock.Close();
                 mSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                bReseting = true;
+                bResetting = true;
                 bWait = false;
             }
         }
@@ -368,10 +368,10 @@ namespace ZenreNia
             }
 
             // Spins with no delay until the socket connects. It returns false only once
-            // excuteConnected is set, so before any connect has completed there is no timeout.
+            // executeConnected is set, so before any connect has completed there is no timeout.
             while (!mSock.Connected)
             {
-                if (excuteConnected)
+                if (executeConnected)
                     return false;
             }
 
@@ -423,7 +423,7 @@ namespace ZenreNia
                 // The address comes from the UDP sender and the port from Set.
                 IPEndPoint ipe = new IPEndPoint(ipAddr, mFaxPort);
 
-                bReseting = false;
+                bResetting = false;
                 bWait = true;
                 connectionErr = "";
                 BRLog.Log.Write(string.Format("Start Connect\tip={0} Port={1}", ipAddr, mFaxPort));
@@ -451,7 +451,7 @@ namespace ZenreNia
             try
             {
                 so.EndConnect(ar);
-                excuteConnected = true;
+                executeConnected = true;
                 IPEndPoint ip = (IPEndPoint)so.RemoteEndPoint;
             }
             catch (Exception err)
@@ -551,7 +551,7 @@ namespace ZenreNia
                 if (Received != null)
                     Received(null, null);
 
-                if (!bReseting)
+                if (!bResetting)
                 {
                     try
                     {

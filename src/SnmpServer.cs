@@ -222,7 +222,7 @@ namespace ZenreNia
 
             EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
             socket.Bind(ep);
-            // Bounds each ReceiveFrom in Resquest to 800 ms.
+            // Bounds each ReceiveFrom in Request to 800 ms.
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 800);
             return true;
         }
@@ -232,7 +232,7 @@ namespace ZenreNia
         /// and is dropped. Returns the reply trimmed to its length, or null. A silent device costs
         /// about 5.6 s.
         /// </summary>
-        private byte[] Resquest(byte[] buffer, int bufferLength)
+        private byte[] Request(byte[] buffer, int bufferLength)
         {
             int receiveLen = 0;
             int count = 0;
@@ -258,9 +258,9 @@ namespace ZenreNia
                         if(count > retryTime) return null;
                         continue;
                     }
-                    byte[] dataSquad = new byte[receiveLen];
-                    System.Buffer.BlockCopy(receiveData, 0, dataSquad, 0, receiveLen);
-                    return dataSquad;
+                    byte[] reply = new byte[receiveLen];
+                    System.Buffer.BlockCopy(receiveData, 0, reply, 0, receiveLen);
+                    return reply;
                 }
                 count++;
                 if(count > retryTime)
@@ -278,7 +278,7 @@ namespace ZenreNia
             byte[] receiveInfo;
             try
             {
-                receiveInfo = this.Resquest(this.lstTransBuffer[i], this.lstTransBuffer[i].Length);
+                receiveInfo = this.Request(this.lstTransBuffer[i], this.lstTransBuffer[i].Length);
             }
             catch (Exception er)
             {
@@ -322,8 +322,8 @@ namespace ZenreNia
                 GetLocaleInfo(GetSystemDefaultLCID(), LCTYPE, lCData, 10);
                 // The locale value is used as a code page number. int.Parse throws if it is not
                 // numeric.
-                int localeInfo = int.Parse(lCData.ToString());
-                messageByte = Encoding.GetEncoding(localeInfo).GetBytes(message);
+                int codePage = int.Parse(lCData.ToString());
+                messageByte = Encoding.GetEncoding(codePage).GetBytes(message);
             }
 
             // Each message is judged by its own length, and the template widened afresh from its
@@ -350,7 +350,7 @@ namespace ZenreNia
 
 
             try
-            { receiveInfo = this.Resquest(buffer, bufferLength); }
+            { receiveInfo = this.Request(buffer, bufferLength); }
             catch (Exception er)
             {
                 BRLog.Log.Write(er.Message);

@@ -13,8 +13,8 @@ namespace ZenreNia
         /// <summary>
         /// Only IPv4 addresses count. A DNS lookup runs for every datagram.
         /// </summary>
-        private bool IsHostIP(string remoteIP)
-        {string hostName=Dns.GetHostName();IPHostEntry hostEntry=Dns.GetHostEntry(hostName);foreach(IPAddress address in hostEntry.AddressList){if(address.AddressFamily.ToString()=="InterNetwork"){if(remoteIP.Contains(address.ToString())){return true;}}}return false;}
+        private bool IsHostIP(string content)
+        {string hostName=Dns.GetHostName();IPHostEntry hostEntry=Dns.GetHostEntry(hostName);foreach(IPAddress address in hostEntry.AddressList){if(address.AddressFamily.ToString()=="InterNetwork"){if(content.Contains(address.ToString())){return true;}}}return false;}
         
         /// <summary>
         /// The endpoint text is the address, a colon and the port.
@@ -34,7 +34,7 @@ namespace ZenreNia
         {
             // Returns an empty list if the file or node is absent. Any error returns what was
             // gathered so far. Children without IsSelected, comments too, are skipped.
-            XmlDocument doc=new XmlDocument();List<string> list=new List<string>();string path=Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);path=Path.Combine(path,@"PCFaxRx\UserSetting.xml");if(!File.Exists(path)){return list;}string xpath=string.Empty;try{doc.Load(path);xpath="UserSetting/Share/User";XmlNode node=doc.SelectSingleNode(xpath);if(node==null){return list;}if(node.HasChildNodes){XmlNodeList list2=node.ChildNodes;foreach(XmlNode node2 in list2){if((node2.Attributes!=null)&&(node2.Attributes["IsSelected"]!=null)&&(node2.Attributes["IsSelected"].Value=="True")&&(node2.Attributes["Ip"]!=null)){list.Add(node2.Attributes["Ip"].Value);}}}}catch(Exception){}return list;}
+            XmlDocument doc=new XmlDocument();List<string> list=new List<string>();string path=Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);path=Path.Combine(path,@"PCFaxRx\UserSetting.xml");if(!File.Exists(path)){return list;}string xpath=string.Empty;try{doc.Load(path);xpath="UserSetting/Share/User";XmlNode node=doc.SelectSingleNode(xpath);if(node==null){return list;}if(node.HasChildNodes){XmlNodeList children=node.ChildNodes;foreach(XmlNode child in children){if((child.Attributes!=null)&&(child.Attributes["IsSelected"]!=null)&&(child.Attributes["IsSelected"].Value=="True")&&(child.Attributes["Ip"]!=null)){list.Add(child.Attributes["Ip"].Value);}}}}catch(Exception){}return list;}
         
         public bool Run()
         {
@@ -56,7 +56,7 @@ namespace ZenreNia
             catch(SocketException){Thread.Sleep(0x5dc);}catch(Exception){Thread.Sleep(0x5dc);}
             Thread.Sleep(10);
             }}
-            catch(Exception exception2){Log.Write(exception2.Message.ToString()+exception2.StackTrace.ToString());}return true;
+            catch(Exception exception){Log.Write(exception.Message.ToString()+exception.StackTrace.ToString());}return true;
         }
     }
 }
