@@ -102,7 +102,7 @@ namespace ZenreNia
             IPAddress[] addressList = Dns.GetHostAddresses(strHostName);
             foreach (IPAddress address in addressList)
             {
-                if (address.AddressFamily.ToString().ToString() == "InterNetwork")
+                if (address.AddressFamily.ToString() == "InterNetwork")
                 {
                     strHostIP = address.ToString();
                 }
@@ -240,7 +240,7 @@ namespace ZenreNia
                 }
                 catch (Exception ex1)
                 {
-                    BRLog.Log.Write(ex1.Message.ToString() + ex1.StackTrace.ToString());
+                    BRLog.Log.Write(ex1.Message + ex1.StackTrace);
                     return 1;
                 }
                 // The keep-alive timer is only wired after a successful sign-on, so a failed Open
@@ -259,7 +259,7 @@ namespace ZenreNia
             }
             catch (Exception ex)
             {
-                BRLog.Log.Write(ex.Message.ToString() + ex.StackTrace.ToString());
+                BRLog.Log.Write(ex.Message + ex.StackTrace);
                 throw new BRLog.MyException(ex.Message);
             }
 
@@ -452,7 +452,6 @@ namespace ZenreNia
             {
                 so.EndConnect(ar);
                 executeConnected = true;
-                IPEndPoint ip = (IPEndPoint)so.RemoteEndPoint;
             }
             catch (Exception err)
             {

@@ -251,8 +251,7 @@ namespace ZenreNia
 
                 if (receiveLen > 0)
                 {
-                    IPEndPoint iep1 = (IPEndPoint)epSender;
-                    if (!iep1.Equals(this.ipe))
+                    if (!epSender.Equals(this.ipe))
                     {
                         count++;
                         if(count > retryTime) return null;
@@ -434,14 +433,12 @@ namespace ZenreNia
             int judge = 0;
             judge = (body < 128) ? 0 : (body < 252) ? 1 : 2; // intenal body length
 
-            int offset1 = length - 2 - offset;
             int judge1 = 0;
 
-            judge1 = (offset1 < 143) ? 0 : (offset1 < 268) ? 1 : 2;
+            judge1 = ((length - 2 - offset) < 143) ? 0 : ((length - 2 - offset) < 268) ? 1 : 2;
 
-            int offset2 = length - 2 - offset;
             int judge2 = 0;
-            judge2 = (offset2 < 157) ? 0 : (offset2 < 283) ? 1 : 2;
+            judge2 = ((length - 2 - offset) < 157) ? 0 : ((length - 2 - offset) < 283) ? 1 : 2;
 
             int judge3 = 0;
             judge3 = ((length - 2 - offset) < 159) ? 0 : ((length - 2 - offset) < 286) ? 1 : 2;

@@ -34,7 +34,7 @@ namespace ZenreNia
         {
             // Returns an empty list if the file or node is absent. Any error returns what was
             // gathered so far. Children without IsSelected, comments too, are skipped.
-            XmlDocument doc=new XmlDocument();List<string> list=new List<string>();string path=Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);path=Path.Combine(path,@"PCFaxRx\UserSetting.xml");if(!File.Exists(path)){return list;}string xpath=string.Empty;try{doc.Load(path);xpath="UserSetting/Share/User";XmlNode node=doc.SelectSingleNode(xpath);if(node==null){return list;}if(node.HasChildNodes){XmlNodeList children=node.ChildNodes;foreach(XmlNode child in children){if((child.Attributes!=null)&&(child.Attributes["IsSelected"]!=null)&&(child.Attributes["IsSelected"].Value=="True")&&(child.Attributes["Ip"]!=null)){list.Add(child.Attributes["Ip"].Value);}}}}catch(Exception){}return list;}
+            XmlDocument doc=new XmlDocument();List<string> list=new List<string>();string path=Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);path=Path.Combine(path,@"PCFaxRx\UserSetting.xml");if(!File.Exists(path)){return list;}try{doc.Load(path);XmlNode node=doc.SelectSingleNode("UserSetting/Share/User");if(node==null){return list;}if(node.HasChildNodes){XmlNodeList children=node.ChildNodes;foreach(XmlNode child in children){if((child.Attributes!=null)&&(child.Attributes["IsSelected"]!=null)&&(child.Attributes["IsSelected"].Value=="True")&&(child.Attributes["Ip"]!=null)){list.Add(child.Attributes["Ip"].Value);}}}}catch(Exception){}return list;}
         
         public bool Run()
         {
@@ -56,7 +56,7 @@ namespace ZenreNia
             catch(SocketException){Thread.Sleep(0x5dc);}catch(Exception){Thread.Sleep(0x5dc);}
             Thread.Sleep(10);
             }}
-            catch(Exception exception){Log.Write(exception.Message.ToString()+exception.StackTrace.ToString());}return true;
+            catch(Exception exception){Log.Write(exception.Message+exception.StackTrace);}return true;
         }
     }
 }

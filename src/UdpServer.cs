@@ -72,7 +72,7 @@ namespace ZenreNia
 			{
             
 				BRLog.Log.Write("Open error");
-				BRLog.Log.Write(er.Message.ToString() + er.StackTrace.ToString());
+				BRLog.Log.Write(er.Message + er.StackTrace);
 				throw new BRLog.MyException("[" + er.Message + "]"+ "Bind port device port is busy!!");                
 			}
 		}
