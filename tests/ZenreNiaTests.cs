@@ -1,6 +1,6 @@
-// One test for each job in shared/JOBS.md, then the rules they rest on, against the fax device
-// stand-in (stubs/FaxDevice.cs) on 127.0.0.1. The tests bind UDP 161 and 54926, so none runs in
-// parallel with another.
+// One test for each thing the library does for its caller, then the rules they rest on, against
+// the fax device stand-in (stubs/FaxDevice.cs) on 127.0.0.1. The tests bind UDP 161 and 54926, so
+// none runs in parallel with another.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +17,7 @@ using ZenreNia;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class JobTests : IDisposable
+public class ZenreNiaTests : IDisposable
 {
     private const string Device = "127.0.0.1";
     private const string Stranger = "127.0.0.2";
@@ -35,7 +35,7 @@ public class JobTests : IDisposable
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PCFaxRx", "UserSetting.xml");
     private bool createdFolder;
 
-    public JobTests()
+    public ZenreNiaTests()
     {
         NetWork.connectionErr = "";
     }
